@@ -83,7 +83,7 @@ public sealed class DesktopTests : IDisposable {
     }
 
     [Fact]
-    public void CatalogRestoresAMinimisedWorkbenchAndStartsFromPageOne() {
+    public void CatalogRunsOnAMinimisedWorkbenchFromPageOne() {
         Client((workbench, reception) => { workbench["minimised"] = true; workbench["productPage"] = 3; });
         Assert.Equal("product_background_window_unavailable", Probe("catalog-current-page", Nick, Shop).Single()["code"]);
         var lines = Probe("catalog", Nick, Shop);

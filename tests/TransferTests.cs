@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 // The transfer core, on the example's sample request and chat (request.json, messages.json).
@@ -115,6 +117,22 @@ public sealed class TransferTests : IDisposable {
         Assert.True(ReceptionCompletionPolicy.BaselineCurrent(request, background, Messages().Take(3).ToArray()));
         Assert.False(ReceptionCompletionPolicy.BaselineCurrent(request, background, Messages()));
         Assert.False(ReceptionCompletionPolicy.BaselineCurrent(request, context, Messages().Take(3).ToArray()));
+    }
+
+    [Fact]
+    public void ExampleConfirmsTheSampleTransferOnce() {
+        string directory = Path.Combine(Path.GetTempPath(), "transfer-example-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(directory);
+        Func<Tuple<int, Dictionary<string, object>>> run = () => {
+            var info = new ProcessStartInfo("mono", string.Join(" ", new[] { "TransferExample.exe", "request.json", "messages.json" }.Select(file => Path.Combine(Bin, file)))) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = directory };
+            using (var process = Process.Start(info)) { string output = process.StandardOutput.ReadToEnd(); process.WaitForExit(); return Tuple.Create(process.ExitCode, NativeIdentity.Json.Deserialize<Dictionary<string, object>>(output)); }
+        };
+        try {
+            var first = run();
+            Assert.Equal(new object[] { 0, "transferred", "msg-1004" }, new[] { first.Item1, first.Item2["journal"], Part(first.Item2, "receipt")["messageId"] });
+            var second = run();
+            Assert.Equal(new object[] { 2, "transfer_previous_attempt_unresolved" }, new[] { second.Item1, second.Item2["code"] });
+        } finally { Directory.Delete(directory, true); }
     }
 
     [Fact]
