@@ -1,6 +1,6 @@
 // Stand-in for the Qianniu (千牛) seller client, AliWorkbench.exe, on machines without it: started as
-// `mono AliWorkbench.exe <data.json>` (Mono names the process AliWorkbench), it publishes its top-level windows,
-// the workbench 千牛工作台 and the reception 千牛接待台 where the data file holds them, one line each in
+// `AliWorkbench <data.json>` (AliWorkbench.c runs this assembly in Mono under that name), it publishes
+// its top-level windows, the workbench 千牛工作台 and the reception 千牛接待台 where the data file holds them, one line each in
 // $QIANNIU_STANDIN_DIR (default /tmp/qianniu-standin)/<pid>.windows, and stays up until stopped.
 // stubs/user32 answers from those lines and stubs/UIAutomation builds each window's elements from the data file.
 using System;
@@ -14,7 +14,7 @@ using System.Web.Script.Serialization;
 
 internal static class AliWorkbench {
     private static int Main(string[] args) {
-        if (args.Length != 1 || !File.Exists(args[0])) { Console.Error.WriteLine("usage: mono AliWorkbench.exe <data.json>"); return 2; }
+        if (args.Length != 1 || !File.Exists(args[0])) { Console.Error.WriteLine("usage: AliWorkbench <data.json>"); return 2; }
         string data = Path.GetFullPath(args[0]);
         var json = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(data));
         int pid = Process.GetCurrentProcess().Id;
