@@ -37,7 +37,7 @@ internal static class TransferPolicy {
             // Explicit allow-list keeps the helper from silently ignoring renamed targets.
             var allowed = new HashSet<string>(new[] { "operation", "pid", "window", "processStartTimeTicks", "loginId", "loginNick", "shopId", "buyerId",
                 "buyerNick", "ccode", "anchorMessageId", "recipientDisplayName", "readDirectory", "excludedAgents", "stateDirectory", "recipientKind", "recipientPlatformId", "recipientGroupId", "autoLocateBuyer", "backgroundOnly", "excludedPlatformAgentIds", "recipientGroupNames" });
-            TransferPolicy.Require(!raw.ContainsKey("backgroundOnly") || TransferPolicy.Get(raw, "backgroundOnly") is bool, "background_flag_invalid");
+            TransferPolicy.Require(raw == null || !raw.ContainsKey("backgroundOnly") || TransferPolicy.Get(raw, "backgroundOnly") is bool, "background_flag_invalid");
             TransferPolicy.Require(raw != null && raw.Keys.All(allowed.Contains), "parameter_not_allowed");
             object pidValue = TransferPolicy.Get(raw, "pid");
             bool jsonBackground = TransferPolicy.Get(raw, "backgroundOnly") is bool && (bool)raw["backgroundOnly"];
