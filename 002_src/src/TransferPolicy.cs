@@ -238,8 +238,7 @@ internal static class TransferPolicy {
         return agents;
     }
     internal static BackgroundAgent[] ReadBackgroundAgents(Request request, Dictionary<string, object> response) {
-        var ret = Rows(Get(response, "ret"), 1)
-            ;
+        var ret = Rows(Get(response, "ret"), 1);
         Require(Text(response, "api") == "mtop.taobao.qianniu.cloudkefu.dispatchgroups.get" && ret.Length == 1
             && ret[0] is string && ((string)ret[0]).StartsWith("SUCCESS::", StringComparison.Ordinal), "background_roster_failed");
         string result = Text(Obj(Get(response, "data")), "result");
@@ -386,9 +385,9 @@ internal static class TransferPolicy {
         if (!groupAppCidShapeValid || Text(info, "loginDomain") != "cntaobao" || Text(info, "buyerDomain") != "cntaobao") return null;
         string text = Text(original, "text");
         if (text == null || text.Contains("<") || text.Contains(">")) return null;
-        string master = request.LoginNick.Contains(":") ? request.LoginNick.Substring(request.LoginNick.IndexOf(':') + 1) : request.LoginNick;
+        string alias = request.LoginNick.Contains(":") ? request.LoginNick.Substring(request.LoginNick.IndexOf(':') + 1) : request.LoginNick;
         string target = to_nick.Substring(selfName.Length + 1);
-        if (Regex.Replace(text, @"\s+", "") != "由" + master + "转交给" + target) return null;
+        if (Regex.Replace(text, @"\s+", "") != "由" + alias + "转交给" + target) return null;
         if (info.Count == 3 && info.Keys.All(key => key == "appCid" || key == "loginDomain" || key == "buyerDomain")) {
             return appCid == request.Conversation && receiptAppCid == null ? new NativeReceipt { MessageId = messageId, AgentId = to_id, AgentNick = to_nick, AgentName = target, GroupId = null, Kind = "agent", SentAt = sent } : null;
         }
